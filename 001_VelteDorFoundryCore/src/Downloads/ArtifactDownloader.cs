@@ -242,3 +242,18 @@ public sealed class ArtifactDownloadException : Exception
     public ArtifactDownloadException(string message) : base(message) { }
     public ArtifactDownloadException(string message, Exception innerException) : base(message, innerException) { }
 }
+
+/// <summary>
+/// ExpectedSize and ExpectedSha256 come from the signed release metadata; the hash may be given in
+/// either letter case.
+/// </summary>
+public sealed record ArtifactDownloadRequest(
+    Uri DownloadEndpoint,
+    string StagingPath,
+    long ExpectedSize,
+    string ExpectedSha256);
+
+/// <summary>
+/// A staged artifact whose size and lowercase hex SHA-256 matched the request.
+/// </summary>
+public sealed record VerifiedArtifactDownload(string Path, long Size, string Sha256);
