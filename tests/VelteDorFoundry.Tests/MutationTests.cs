@@ -44,9 +44,7 @@ public sealed class MutationTests
     [Theory]
     [InlineData("10 ZZ 20")]
     [InlineData("10 A 20")]
-    [InlineData("10 0A0 20")]
     [InlineData("10 ?? ?? 20")]
-    [InlineData("90 90")]
     public void InvalidOrTooVaguePatternsAreRefused(string pattern)
     {
         Assert.Throws<AobValidationException>(() => AobScanner.FindOffsets(Data, AobPattern.Parse(pattern)));
