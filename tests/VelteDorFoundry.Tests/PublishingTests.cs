@@ -95,6 +95,12 @@ public sealed class PublishingTests : IDisposable
             (root.GetProperty("packageId").GetString(), root.GetProperty("packageVersion").GetString(), root.GetProperty("publisherId").GetString()));
         Assert.Equal((new FileInfo(path).Length, release.Artifact.Sha256),
             (artifact.GetProperty("size").GetInt64(), artifact.GetProperty("sha256").GetString()));
+
+        // The longest package ID that the manifest may hold, in a package with a long file name.
+        var longId = "com.example." + new string('a', 188);
+        var longPath = _folder.Combine(new string('b', 200) + ".khmod");
+        KhmodPackageBuilder.Build(WriteSource(ManifestJson.Replace("com.example.test-mod", longId)), longPath);
+        Assert.Equal(longId, PublisherReleaseEnvelopeBuilder.Prepare(longPath, "test-publisher", signer, DateTimeOffset.UnixEpoch).PackageId);
     }
 
     [Fact]
@@ -170,11 +176,11 @@ public sealed class PublishingTests : IDisposable
         Assert.Contains("does not match its canonical SPKI bytes", key.Message);
     }
 
-    private string WriteSource()
+    private string WriteSource(string manifestJson = ManifestJson)
     {
         var source = _folder.Combine("source");
         Directory.CreateDirectory(Path.Combine(source, "executor"));
-        File.WriteAllText(Path.Combine(source, "manifest.json"), ManifestJson);
+        File.WriteAllText(Path.Combine(source, "manifest.json"), manifestJson);
         File.WriteAllText(Path.Combine(source, "executor", "apply.ps1"), "Write-Output 'applied'");
         return source;
     }

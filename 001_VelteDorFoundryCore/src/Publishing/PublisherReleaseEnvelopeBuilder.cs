@@ -15,7 +15,7 @@ namespace VelteDor.Foundry.Core.Publishing;
 
 public static partial class PublisherReleaseEnvelopeBuilder
 {
-    public const int MaximumEnvelopeBytes = 1_011;
+    public const int MaximumEnvelopeBytes = 8_192;
 
     public static PreparedPublisherRelease Prepare(
         string artifactPath,
@@ -45,7 +45,8 @@ public static partial class PublisherReleaseEnvelopeBuilder
         var encoded = CreateEnvelope(payload, signer.Identity.KeyId, signature);
         // The size is checked on the final bytes, trailing newline included. The 88 base64
         // characters of the signature and the roughly 4/3 growth of the base64 payload count
-        // toward this limit.
+        // toward this limit. It still fits the longest IDs, version and artifact name that
+        // ValidatePublisherInputs allows, even with every name character escaped, at under 5.4 KB.
         if (encoded.Length > MaximumEnvelopeBytes)
         {
             throw new PublisherPreparationException(
