@@ -96,7 +96,7 @@ public sealed class PublishingTests : IDisposable
         Assert.Equal((new FileInfo(path).Length, release.Artifact.Sha256),
             (artifact.GetProperty("size").GetInt64(), artifact.GetProperty("sha256").GetString()));
 
-        // The longest package ID that the manifest may hold, in a package with a long file name.
+        // The longest package ID that Prepare accepts, in a package with a long file name.
         var longId = "com.example." + new string('a', 188);
         var longPath = _folder.Combine(new string('b', 200) + ".khmod");
         KhmodPackageBuilder.Build(WriteSource(ManifestJson.Replace("com.example.test-mod", longId)), longPath);
