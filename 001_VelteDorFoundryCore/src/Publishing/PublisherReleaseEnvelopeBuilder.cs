@@ -6,7 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using VelteDor.Foundry.Core.Packages;
 using VelteDor.Foundry.Core.Trust;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.X509;

@@ -1,5 +1,3 @@
-using VelteDor.Foundry.Core.Trust;
-
 namespace VelteDor.Foundry.Core.Publishing;
 
 /// <summary>

@@ -1,7 +1,3 @@
-using System.Text.Json;
-using System.Security.Cryptography;
-using System.Text.Json.Serialization;
-
 namespace VelteDor.Foundry.Core.Trust;
 
 /// <summary>
