@@ -160,7 +160,7 @@ public static partial class PublisherReleaseEnvelopeBuilder
         // The writer must be disposed, which flushes it, before WrittenSpan is read. Otherwise the
         // buffer may be incomplete.
         var buffer = new ArrayBufferWriter<byte>();
-        using (var writer = new System.Text.Json.Utf8JsonWriter(buffer))
+        using (var writer = new Utf8JsonWriter(buffer))
         {
             writer.WriteStartObject();
             writer.WriteString("schemaVersion", "1.0");
