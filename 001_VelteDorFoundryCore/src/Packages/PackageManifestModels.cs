@@ -174,13 +174,6 @@ public sealed record RuntimeManifest
 public sealed record CapabilityManifest
 {
     /// <summary>
-    /// Initializes a new instance of the <see cref="CapabilityManifest"/> class.
-    /// </summary>
-    public CapabilityManifest()
-    {
-    }
-
-    /// <summary>
     /// These flags keep the bool default of false, so each capability stays off unless a manifest
     /// sets it to true.
     /// </summary>
