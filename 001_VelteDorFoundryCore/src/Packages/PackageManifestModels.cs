@@ -63,7 +63,7 @@ public sealed record LocationManifest
 /// <param name="Id">The stable target identifier.</param>
 /// <param name="Location">The location identifier used to resolve the target path.</param>
 /// <param name="Path">The path relative to the resolved location.</param>
-/// <param name="Mode">The target mode, such as verified or optional.</param>
+/// <param name="Mode">The target mode: transform, create or delete.</param>
 /// <param name="Required">Whether the target is required.</param>
 /// <param name="AcceptedSha256">The SHA-256 digests accepted for this target.</param>
 public sealed record TargetManifest
