@@ -41,13 +41,13 @@ public static class PublisherArtifactInspector
                 if (!normalizedPaths.Add(identity))
                     throw new PublisherPreparationException($"The archive contains duplicate path '{entry.FullName}' after case-insensitive normalization.");
                 RejectSpecialEntry(entry);
-                var directory = normalized.EndsWith("/", StringComparison.Ordinal);
-                if (!directory) _ = filePaths.Add(normalized);
+                var isDirectory = normalized.EndsWith("/", StringComparison.Ordinal);
+                if (!isDirectory) _ = filePaths.Add(normalized);
                 // The comparison is ordinal, so "Manifest.json" does not count as the root
                 // manifest.
                 if (string.Equals(normalized, "manifest.json", StringComparison.Ordinal))
                 {
-                    if (directory || manifestEntry is not null)
+                    if (isDirectory || manifestEntry is not null)
                         throw new PublisherPreparationException("The archive must contain exactly one root manifest.json file.");
                     manifestEntry = entry;
                 }
@@ -88,12 +88,12 @@ public static class PublisherArtifactInspector
         // NFC normalization makes composed and decomposed spellings of the same name collide in
         // the duplicate check.
         var normalized = path.Replace('\\', '/').Normalize(NormalizationForm.FormC);
-        var directory = normalized.EndsWith("/", StringComparison.Ordinal);
+        var isDirectory = normalized.EndsWith("/", StringComparison.Ordinal);
         var segments = normalized.Split('/');
         // A directory entry's final '/' leaves one empty trailing segment, which is not checked.
         // For example, "a/b/" splits into "a", "b", "" and only two segments are tested. Any other
         // empty segment, as in "a//b", is unsafe.
-        if ((directory ? segments.Length - 1 : segments.Length) <= 0 || segments.Take(directory ? segments.Length - 1 : segments.Length).Any(IsUnsafeWindowsSegment))
+        if ((isDirectory ? segments.Length - 1 : segments.Length) <= 0 || segments.Take(isDirectory ? segments.Length - 1 : segments.Length).Any(IsUnsafeWindowsSegment))
             throw new PublisherPreparationException($"The archive contains unsafe path '{path}'.");
         return normalized;
     }
